@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using LorneLio.Runtime.Contracts;
 
 namespace LorneLio.Runtime.Services;
 
@@ -23,5 +22,8 @@ public enum EnhancementReceiptStatus
     RolledBack,
     Failed,
     [JsonStringEnumMemberName("recovery_required")]
-    RecoveryRequired
+    RecoveryRequired,
+    Pending,
+    ApplyUnknown,
+    RollbackUnknown
 }

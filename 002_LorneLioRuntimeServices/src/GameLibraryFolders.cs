@@ -1,9 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
-using LorneLio.Runtime.Compatibility;
-using LorneLio.Runtime.Installation;
-using LorneLio.Runtime.Storage;
 
 namespace LorneLio.Runtime.Services;
 

@@ -18,3 +18,5 @@ internal sealed record LibraryIndex(
 
 /// <summary>Integrity envelope pairing the index with its SHA-256 hash.</summary>
 internal sealed record LibraryIndexEnvelope(LibraryIndex Index, string Sha256);
+
+public sealed record GameLibraryEntry(string Id);

@@ -1,5 +1,4 @@
 using System;
-using LorneLio.Runtime.Contracts;
 
 
 namespace LorneLio.Runtime.Services;

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.IO.Compression;
-using LorneLio.Runtime.Host;
 
 namespace LorneLio.Runtime.Services;
 

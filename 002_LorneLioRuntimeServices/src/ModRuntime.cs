@@ -50,3 +50,5 @@ public sealed record ModNativeMountPlan(
     GameBuildIdentity Binding,
     string RevisionId,
     IReadOnlyList<ModNativeMount> Mounts);
+
+public sealed record ModReceipt(string ReceiptId);

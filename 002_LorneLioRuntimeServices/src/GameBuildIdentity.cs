@@ -1,0 +1,3 @@
+namespace LorneLio.Runtime;
+
+public sealed record GameBuildIdentity(string BuildId);
