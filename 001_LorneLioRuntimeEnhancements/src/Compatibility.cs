@@ -36,6 +36,32 @@ public sealed record CompatibilityIssue
     public bool CanApply => false;
 }
 
+/// <summary>One research step attached to an issue: a reviewable setting, capability or source
+/// audit, never an applied fix.</summary>
+public sealed record CompatibilityAction
+{
+    public required string Id { get; init; }
+    public required string Label { get; init; }
+    public required string Kind { get; init; }
+    public required string Status { get; init; }
+    public required string Explanation { get; init; }
+    public string? SettingId { get; init; }
+    public string? RequiredCapability { get; init; }
+    /// <summary>Names exactly one CompatibilityCatalog.SourceAudits entry when set.</summary>
+    public string? SourceAuditId { get; init; }
+    public IReadOnlyList<string> EvidenceUrls { get; init; } = [];
+    public IReadOnlyList<string> ValidationNeeded { get; init; } = [];
+}
+
+/// <summary>A public report, comment or source link behind an issue; UpdatedUtc is null where
+/// the source carries no date.</summary>
+public sealed record CompatibilityEvidence(
+    string Url,
+    string Kind,
+    string Summary,
+    string State,
+    DateTimeOffset? UpdatedUtc);
+
 public sealed record CompatibilityQuery
 {
     public string? TitleId { get; init; }

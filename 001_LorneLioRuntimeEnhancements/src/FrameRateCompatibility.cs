@@ -12,11 +12,32 @@ public enum FrameRateIdentityMatch
     /// <summary>The complete uppercase module ID and original-byte target were supplied and agree.</summary>
     VerifiedExact,
     /// <summary>The title or complete build ID contradicts this source entry.</summary>
-    Mismatch
+    Mismatch,
+    /// <summary>
+    /// The members below are the timing-recipe side's own results, from no identity evidence to an
+    /// exact build match.
+    /// </summary>
+    Unknown,
+    TitleOnly,
+    ExactBuild,
 }
 
+public enum FrameRateSupportState { Supported, ResearchOnly, Unsupported, VerifiedExact }
+
+public enum FrameRateMechanism {
+    StaticExecutable,
+    RuntimeDynamic,
+    Mixed,
+    GuestPlugin,
+    Native60Baseline,
+    Unknown,
+    Dialog213Patch,
+}
+
+public enum FrameRateOriginalEvidence { NotProvided, UpstreamRestoreValuesOnly, VerifiedExactExecutable }
+
 /// <summary>A normalized, immutable 60 FPS source compatibility record. The entry is not an executable patch.</summary>
-public sealed record FrameRateCompatibilityEntry
+public sealed partial record FrameRateCompatibilityEntry
 {
     public string Id { get; init; } = "";
     /// <summary>Uppercase 16-character Switch title ID without leading or trailing whitespace.</summary>
@@ -26,6 +47,10 @@ public sealed record FrameRateCompatibilityEntry
     /// <summary>Short prefix used by an upstream index. This must not be treated as a complete executable ID.</summary>
     public string? UpstreamBuildIdPrefix { get; init; }
     /// <summary>Complete uppercase main module ID when supplied. Null keeps identity deliberately unverified.</summary>
+    /// <remarks>
+    /// CanApply requires exactly 64 hex characters here, so a prefix or truncated ID never
+    /// qualifies.
+    /// </remarks>
     public string? VerifiedBuildId { get; init; }
     public FrameRateSupportState Status { get; init; }
     public FrameRateMechanism Mechanism { get; init; }
@@ -49,10 +74,13 @@ public sealed record FrameRateCompatibilityEntry
 }
 
 /// <summary>An advisory source/evidence assessment. It never enables execution or writes memory.</summary>
-public sealed record FrameRateCompatibilityAssessment(
-    FrameRateCompatibilityEntry Entry,
-    FrameRateIdentityMatch IdentityMatch,
-    string CompatibilityReason);
+public sealed partial record FrameRateCompatibilityAssessment
+{
+    /// <summary>
+    /// The same reason under its earlier name; the positional ApplyBlockReason holds it.
+    /// </summary>
+    public string CompatibilityReason => ApplyBlockReason;
+}
 
 /// <summary>Source-backed 60 FPS research target data.</summary>
 /// <remarks>

@@ -2,31 +2,12 @@ using System.Security.Cryptography;
 
 namespace LorneLio.Runtime.Enhancements;
 
-public sealed record FrameRateCompatibilityEntry
+public sealed partial record FrameRateCompatibilityEntry
 {
-    public required string Id { get; init; }
-    public required string TitleId { get; init; }
-    public required string GameName { get; init; }
-    public string DisplayVersion { get; init; }
-    public string UpstreamBuildIdPrefix { get; init; }
-    /// <summary>
-    /// CanApply requires exactly 64 hex characters here, so a prefix or truncated ID never
-    /// qualifies.
-    /// </summary>
-    public string VerifiedBuildId { get; init; }
     /// <summary>
     /// CanApply accepts only 60, so any other target keeps the entry blocked.
     /// </summary>
     public int TargetFps { get; init; } = 60;
-    public FrameRateSupportState Status { get; init; }
-    public FrameRateMechanism Mechanism { get; init; }
-    public required string Summary { get; init; }
-    public required string ApplyBlockReason { get; init; }
-    public FrameRateOriginalEvidence ExpectedOriginalEvidence { get; init; }
-    public required string ExpectedOriginalProvenance { get; init; }
-    public IReadOnlyList<FrameRateSourceReference> SourceReferences { get; init; } = [];
-    public IReadOnlyList<string> RequiredChecks { get; init; } = [];
-    public bool RedistributionPermissionVerified { get; init; }
     public string QualifiedPayloadId { get; init; }
     /// <summary>
     /// Must be a full 64-hex SHA-256; shorter or abbreviated hashes fail CanApply.
@@ -41,7 +22,7 @@ public sealed record FrameRateCompatibilityEntry
 /// Pairs a catalog entry with how the running build matched it; the assessment's own block reason
 /// is checked alongside the entry's.
 /// </summary>
-public sealed record FrameRateCompatibilityAssessment(
+public sealed partial record FrameRateCompatibilityAssessment(
     FrameRateCompatibilityEntry Entry,
     FrameRateIdentityMatch IdentityMatch,
     string ApplyBlockReason)
