@@ -202,9 +202,9 @@ public sealed class EnhancementCoordinator
             if (receipt.SessionId != SessionId || receipt.Status != EnhancementReceiptStatus.Applied)
                 throw new NxException("enhancement_receipt_mismatch", "Receipt is not an applied transaction for this runtime.");
             RequireSameIdentity(receipt.Context, CurrentContext);
-            // Receipts with native patches roll back only while the runtime reports Running; any
-            // other state is refused.
-            if (receipt.NativePatches is { Count: > 0 } && _runtime.State != RuntimeState.Running)
+            // Receipts with native patches roll back only while the runtime has never been started;
+            // a running or paused runtime is refused, since its live code would be replaced.
+            if (receipt.NativePatches is { Count: > 0 } && _runtime.State is RuntimeState.Running or RuntimeState.Paused)
                 throw new NxException("game_patch_restart_required", "Executable repair rollback after first Start requires a fresh original session; live code replacement is not supported by module_bytes_v1.");
             var desired = receipt.OriginalSettings.Select(x => new RuntimeSettingChange(x.SettingId, x.Effective)).ToArray();
             await using var transaction = await _runtime.BeginSettingsTransactionAsync(desired, ct, receipt.NativePatches is { Count:>0 });
