@@ -114,7 +114,7 @@ public sealed class NxRuntime : IAsyncDisposable
                 await _process.WaitForExitAsync(timeout.Token);
                 graceful = _process.ExitCode == 0;
             }
-            catch (Exception ex) when (ex is NxException or OperationCanceledException or IOException or InvalidOperationException) { }
+            catch { }
         }
         if (!_process.HasExited)
         {

@@ -53,7 +53,7 @@ public sealed class NxSettingsTransaction : IAsyncDisposable
             _settingsChanged = false;
             return true;
         }
-        catch (Exception ex) when (ex is NxException or IOException or InvalidOperationException) { return false; }
+        catch { return false; }
     }
 
     public void Complete() => _completed = true;
@@ -107,7 +107,7 @@ public sealed class NxSettingsTransaction : IAsyncDisposable
                 if (!await HoldsAsync(patch, write => write.Original, CancellationToken.None)) return false;
             return true;
         }
-        catch (Exception ex) when (ex is NxException or IOException or InvalidOperationException) { return false; }
+        catch { return false; }
     }
 
     /// <summary>
