@@ -102,14 +102,27 @@ public class EnhancementTests
         Assert.Equal(EnhancementReceiptStatus.Applied, store.GetReceipt(applied.Receipt.ReceiptId).Status);
     }
 
-    private static async Task<(EnhancementSession Session, EnhancementStore Store)> OpenAsync()
+    private static async Task<(EnhancementSession Session, EnhancementStore Store)> OpenAsync(EnhancementStore? store = null, byte[]? module = null)
     {
         var directory = Samples.TempDirectory();
-        var store = new EnhancementStore(Path.Combine(directory, "store"));
+        store ??= new EnhancementStore(Path.Combine(directory, "store"));
         store.ImportProfile(Repair);
         var session = await EnhancementSession.OpenAsync(Samples.Launch(directory), new RuntimeOptions(directory),
-            Samples.Content(directory), store, new EnhancementSelection("repair", "1"));
+            Samples.Content(directory, module), store, new EnhancementSelection("repair", "1"));
         return (session, store);
+    }
+
+    [Fact]
+    public async Task OpenAsyncFailingAfterLoadRollsThePreparedReceiptBack()
+    {
+        var root = Samples.TempDirectory();
+        var store = new EnhancementStore(root);
+
+        var refused = await Assert.ThrowsAsync<NxException>(() => OpenAsync(store, [0x10, 0x20, 0x30, 0x40, 0x1F, 0, 0, 0]));
+
+        Assert.Equal("game_patch_original_mismatch", refused.Code);
+        var receiptId = Path.GetFileNameWithoutExtension(Assert.Single(Directory.GetFiles(Path.Combine(root, "receipts"))));
+        Assert.Equal(EnhancementReceiptStatus.RolledBack, store.GetReceipt(receiptId).Status);
     }
 
     [Fact]
