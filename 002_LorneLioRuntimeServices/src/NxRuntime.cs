@@ -151,7 +151,8 @@ public sealed class NxRuntime : IAsyncDisposable
                 Fault();
                 throw new NxException("worker_exited", "The backend worker closed its output.");
             }
-            var answer = JsonDocument.Parse(line).RootElement;
+            using var document = JsonDocument.Parse(line);
+            var answer = document.RootElement;
             if (answer.TryGetProperty("error", out var error))
                 throw new NxException(error.GetProperty("code").GetString()!, error.GetProperty("message").GetString()!);
             return answer.GetProperty("result").Clone();
