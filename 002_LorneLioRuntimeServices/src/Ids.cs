@@ -14,7 +14,7 @@ internal static class Ids
 
     public static string Slug(string value)
     {
-        var slug = Regex.Replace(value.Trim().ToLowerInvariant(), "[^a-z0-9]+", "-");
+        var slug = Regex.Replace(value.Trim().ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
         return slug.Length != 0 ? slug : throw new ArgumentException("An identifier cannot be empty.", nameof(value));
     }
 }

@@ -100,8 +100,10 @@ public class ServicesTests
 
         Assert.Equal(b.Canonical(), a.Canonical());
         Assert.Equal("eden-core", a.Canonical().BackendId);
+        Assert.Equal((a with { BackendId = "eden" }).Canonical(), (a with { BackendId = "Eden." }).Canonical());
         Assert.Contains("User ID", Assert.Throws<ArgumentException>(() => (a with { UserId = "0123" }).Canonical()).Message);
         Assert.Throws<ArgumentException>(() => (a with { FormatId = "  " }).Canonical());
+        Assert.Throws<ArgumentException>(() => (a with { FormatId = "!!" }).Canonical());
     }
 
     [Fact]
