@@ -273,7 +273,7 @@ public static class FrameRateCompatibilityCatalog
         // no available FPSLocker config and calls the timing fixes incomplete. It is never an
         // upgrade recommendation. The NX Optimizer 3.0.1 plugin below is a separate source claim;
         // neither lineage is merged by matching their shortened upstream IDs.
-        foreach (var (id, name, prefix, s400Blob) in new[]
+        foreach (var (id, name, prefix, pluginBlob) in new[]
         {
             (Scarlet, "Pokemon Scarlet", "421C5411B487EB4D", "f472fc1a876a792d64711de66b83391fdbe09d16"),
             (Violet, "Pokemon Violet", "709BFD6611529864", "945c035b195f4a448816c1bc6dcc73d899a0b9ad")
@@ -307,7 +307,7 @@ public static class FrameRateCompatibilityCatalog
                 "A precompiled subsdk plugin is not a reviewed static/runtime patch adapter. Exact build identity, original bytes, permission review and normal-speed testing are incomplete.",
                 Source("MaxLastBreath/nx-optimizer", OptimizerRevision,
                     $"src/PatchInfo/{name}/PatchInfo.json",
-                    s400Blob,
+                    pluginBlob,
                     "CC BY-NC 2.0 repository notice. No plugin implementation or binary payload is copied into NX."),
                 new[] { "Keep the 3.0.1 plugin claim separate from Warehouse's 4.0.0 entry; an identical short build prefix would not establish complete identity or timing correctness." }));
         }
